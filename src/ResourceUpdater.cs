@@ -474,7 +474,7 @@ namespace BririLix
             {
                 // A missing, corrupt or unverifiable cache skips the downgrade check and allows
                 // the update. Other exception types still propagate.
-                if (e is IOException || e is ArgumentException || e is InvalidOperationException || e is FormatException || e is CryptographicException) return;
+                if (e is IOException || e is InvalidDataException || e is ArgumentException || e is InvalidOperationException || e is FormatException || e is CryptographicException) return;
                 throw;
             }
             // Only a strictly lower version is refused. The same version is accepted, so a repair
