@@ -397,17 +397,17 @@ namespace BririLix
                     throw new CryptographicException("资源版本签名验证失败，已停止更新。");
                 }
             }
-            Dictionary<string, object> root;
+            Dictionary<string, object> document;
             // The throwing UTF-8 decoder rejects invalid byte sequences with an ArgumentException,
             // which is turned into a format error here.
-            try { root = Serializer(ManifestLimit).DeserializeObject(new UTF8Encoding(false, true).GetString(raw)) as Dictionary<string, object>; }
+            try { document = Serializer(ManifestLimit).DeserializeObject(new UTF8Encoding(false, true).GetString(raw)) as Dictionary<string, object>; }
             catch (ArgumentException) { throw new InvalidDataException("资源清单格式错误。"); }
             catch (InvalidOperationException) { throw new InvalidDataException("资源清单格式错误。"); }
-            if (root == null || ReadInteger(root, "schemaVersion") != 1 || ReadString(root, "channel") != config.Channel)
+            if (document == null || ReadInteger(document, "schemaVersion") != 1 || ReadString(document, "channel") != config.Channel)
             {
                 throw new InvalidDataException("资源版本格式或发布通道不匹配。");
             }
-            string versionText = ReadString(root, "version");
+            string versionText = ReadString(document, "version");
             System.Version version;
             // Requiring four numeric parts means Version.CompareTo compares all four fields. Each
             // part has at most nine digits, so it always fits in an int.
@@ -416,7 +416,7 @@ namespace BririLix
                 throw new InvalidDataException("资源版本号应为四段数字。");
             }
             object rawFiles;
-            if (!root.TryGetValue("files", out rawFiles) || !(rawFiles is object[])) throw new InvalidDataException("资源清单缺少文件列表。");
+            if (!document.TryGetValue("files", out rawFiles) || !(rawFiles is object[])) throw new InvalidDataException("资源清单缺少文件列表。");
             object[] items = (object[])rawFiles;
             if (items.Length == 0 || items.Length > 50000) throw new InvalidDataException("资源清单文件数量无效。");
             Manifest manifest = new Manifest { Version = version };
