@@ -69,17 +69,15 @@ namespace BririLix
                 || !WritePrivateProfileString("SephirothUI.Game_Login", "ServerPort", session.GamePort.ToString(CultureInfo.InvariantCulture), ini))
                 throw new IOException("无法写入游戏服务器配置，请检查安装目录权限。");
 
-            ProcessStartInfo info;
             try
             {
-                info = new ProcessStartInfo(plan.Executable, plan.Arguments)
+                // Shell execution allows an elevation prompt; declining it raises Win32Exception,
+                // which is reported below.
+                Process.Start(new ProcessStartInfo(plan.Executable, plan.Arguments)
                 {
                     WorkingDirectory = plan.WorkingDirectory,
                     UseShellExecute = true
-                };
-                // Shell execution allows an elevation prompt; declining it raises Win32Exception,
-                // which is reported below.
-                Process.Start(info);
+                });
             }
             catch (System.ComponentModel.Win32Exception)
             {
