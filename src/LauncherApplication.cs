@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace BririLix
 {
@@ -68,7 +67,7 @@ namespace BririLix
             catch (Exception ex)
             {
                 // Reached only for failures that escape startup or Run; exit code 1 signals it.
-                System.Windows.MessageBox.Show("登录器无法启动。请检查安装文件是否完整。\n" + ex.Message, "凯旋", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                MessageBox.Show("登录器无法启动。请检查安装文件是否完整。\n" + ex.Message, "凯旋", MessageBoxButton.OK, MessageBoxImage.Error);
                 return 1;
             }
         }
