@@ -17,7 +17,7 @@ namespace BririLix
     public sealed class AccountService
     {
         private readonly LauncherConfig config;
-        public AccountService(LauncherConfig value) { config = value; }
+        public AccountService(LauncherConfig config) { this.config = config; }
 
         /// <summary>
         /// Registration needs at least 8 characters and login at least 1. Both cap passwords at 64
@@ -33,12 +33,12 @@ namespace BririLix
         public async Task<LoginResult> LoginAsync(string account, string password, CancellationToken token)
         {
             ValidateCredentials(account, password, false);
-            var value = await SendAsync("api/login", account, password, token).ConfigureAwait(false);
+            var data = await SendAsync("api/login", account, password, token).ConfigureAwait(false);
             var result = new LoginResult {
-                Account = value.TryGetValue("account", out var a) ? a as string : null,
-                UserKey = value.TryGetValue("userKey", out var k) ? k as string : null,
-                GameHost = value.TryGetValue("gameHost", out var h) ? h as string : null,
-                GamePort = value.TryGetValue("gamePort", out var p) && int.TryParse(Convert.ToString(p), out int port) ? port : 0
+                Account = data.TryGetValue("account", out var a) ? a as string : null,
+                UserKey = data.TryGetValue("userKey", out var k) ? k as string : null,
+                GameHost = data.TryGetValue("gameHost", out var h) ? h as string : null,
+                GamePort = data.TryGetValue("gamePort", out var p) && int.TryParse(Convert.ToString(p), out int port) ? port : 0
             };
             GameLauncher.ValidateSession(result);
             // Rejects a session issued for a different account than the one typed. The comparison
@@ -50,9 +50,9 @@ namespace BririLix
         public async Task RegisterAsync(string account, string password, CancellationToken token)
         {
             ValidateCredentials(account, password, true);
-            var value = await SendAsync("api/register", account, password, token).ConfigureAwait(false);
+            var data = await SendAsync("api/register", account, password, token).ConfigureAwait(false);
             // "ok" must be a JSON boolean true, so a string "true" or the number 1 fails.
-            if (!value.TryGetValue("ok", out var ok) || !(ok is bool) || !(bool)ok) throw new InvalidDataException("注册响应无效，请稍后重试。");
+            if (!data.TryGetValue("ok", out var ok) || !(ok is bool) || !(bool)ok) throw new InvalidDataException("注册响应无效，请稍后重试。");
         }
 
         private async Task<Dictionary<string, object>> SendAsync(string endpoint, string account, string password, CancellationToken token)
